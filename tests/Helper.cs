@@ -30,6 +30,7 @@ internal sealed class Helper
         foreach (string a in args) psi.ArgumentList.Add(a);
         psi.RedirectStandardInput = psi.RedirectStandardOutput = psi.RedirectStandardError = true;
         psi.Environment["LD_LIBRARY_PATH"] = Path.Combine(Root, "stubs");
+        psi.Environment["LD_PRELOAD"] = "libkernel32.so";
         if (env != null) foreach (KeyValuePair<string, string> kv in env) psi.Environment[kv.Key] = kv.Value;
 
         using (Process p = Process.Start(psi))
