@@ -17,3 +17,6 @@ void *GlobalLock(void *mem) { return mem ? ((struct global *)mem)->bytes : NULL;
 int GlobalUnlock(void *mem) { return 0; }
 
 void *GlobalFree(void *mem) { free(mem); return NULL; }
+
+/* The sign-in stand-in's token (advapi32.c) is a uid: there is nothing to close. */
+int CloseHandle(void *h) { return 1; }
