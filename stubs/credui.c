@@ -11,12 +11,7 @@
 
 struct ui_info { int size; void *parent; const uint16_t *message, *caption; void *banner; };
 
-static size_t units(const uint16_t *s)
-{
-    size_t n = 0;
-    while (s[n]) n++;
-    return n;
-}
+static const uint16_t none[1];   /* an empty UTF-16 string */
 
 int CredPackAuthenticationBufferW(int flags, const uint16_t *user, const uint16_t *password, uint8_t *packed, int *size)
 {
@@ -31,18 +26,18 @@ int CredUIPromptForWindowsCredentialsW(const struct ui_info *info, int authError
                                        const uint16_t *in, unsigned inSize, void **out, unsigned *outSize,
                                        int *save, int flags)
 {
-    static const uint16_t none[1];
-    char line[1024], *caption = utf8(info->caption), *message = utf8(info->message), *account = utf8(in ? in : none);
-    fprintf(stderr, "[%s]\n%s\nAccount: %s\nPassword: ", caption, message, account);
-    free(caption); free(message); free(account);
+    const uint16_t *account = in ? in : none;
+    char line[1024], *caption = utf8(info->caption), *message = utf8(info->message), *name = utf8(account);
+    fprintf(stderr, "[%s]\n%s\nAccount: %s\nPassword: ", caption, message, name);
+    free(caption); free(message); free(name);
     if (!fgets(line, sizeof line, stdin)) return ERROR_CANCELLED;
     line[strcspn(line, "\r\n")] = 0;
     uint16_t *password = (uint16_t *)recode("UTF-16LE", "UTF-8", line, strlen(line), NULL);
     int size = 0;
-    CredPackAuthenticationBufferW(0, in ? in : none, password, NULL, &size);
+    CredPackAuthenticationBufferW(0, account, password, NULL, &size);
     *out = malloc(size);
     *outSize = size;
-    CredPackAuthenticationBufferW(0, in ? in : none, password, *out, &size);
+    CredPackAuthenticationBufferW(0, account, password, *out, &size);
     memset(line, 0, sizeof line);
     free(password);
     return 0;
@@ -59,6 +54,5 @@ static int give(uint16_t *to, int *room, const uint16_t *s)
 int CredUnPackAuthenticationBufferW(int flags, const uint16_t *buf, unsigned size, uint16_t *user, int *userLen,
                                     uint16_t *domain, int *domainLen, uint16_t *password, int *passwordLen)
 {
-    static const uint16_t none[1];
     return give(user, userLen, buf) & give(domain, domainLen, none) & give(password, passwordLen, buf + units(buf) + 1);
 }

@@ -20,10 +20,13 @@ static char *recode(const char *to, const char *from, const void *in, size_t len
     return out;
 }
 
-/* A NUL-ended UTF-16 string as new UTF-8 text. */
-static char *utf8(const uint16_t *s)
+/* The length of a NUL-ended UTF-16 string, in code units. */
+static size_t units(const uint16_t *s)
 {
     size_t n = 0;
     while (s[n]) n++;
-    return recode("UTF-8", "UTF-16LE", s, n * 2, NULL);
+    return n;
 }
+
+/* A NUL-ended UTF-16 string as new UTF-8 text. */
+static char *utf8(const uint16_t *s) { return recode("UTF-8", "UTF-16LE", s, units(s) * 2, NULL); }
