@@ -2,7 +2,6 @@
  * clipboard uses. A movable block is a struct global that knows its size;
  * its handle is its address. Mono maps kernel32.dll into its own process,
  * so this library is found only when it is preloaded (LD_PRELOAD). */
-#include <string.h>
 #include "stub.h"
 
 void *GlobalAlloc(unsigned flags, size_t bytes)
